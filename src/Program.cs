@@ -37,6 +37,7 @@ namespace AutoUpdater
                 request.Method = "HEAD";
                 var response = (HttpWebResponse)request.GetResponse();
                 DateTime lastUpdated = response.LastModified;
+                response.Close();
 
                 DateTime versionDateTime = File.GetLastWriteTime(targetExePath).AddMinutes(3);
                 try
@@ -68,7 +69,7 @@ namespace AutoUpdater
 
                     try
                     {
-                        File.WriteAllText(versionTextPath + "\\version.txt", lastUpdated.ToString("yyyy_MM_dd_HH_mm_ss"));
+                        File.WriteAllText(versionTextPath + "\\version.txt", lastUpdated.ToString("yyyy_MM_dd_HH_mm_ss", CultureInfo.InvariantCulture));
                     }
                     catch (Exception ex)
                     {
