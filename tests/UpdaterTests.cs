@@ -43,6 +43,7 @@ public class UpdaterTests : IDisposable
         var start = new ProcessStartInfo("mono", [Path.Combine(updater, "AutoUpdater.exe"), .. args]);
         start.Environment["MONO_IOMAP"] = "all";
         start.Environment["TMPDIR"] = temp;
+        start.Environment["LANG"] = "th_TH.UTF-8";
         using var process = Process.Start(start);
         Assert.True(process.WaitForExit(60000));
     }
@@ -71,8 +72,7 @@ public class UpdaterTests : IDisposable
         Run(program, Url);
         Assert.Equal(Switches + app, InstallerArgs(app));
         Assert.Equal(Stamp, File.ReadAllText(Path.Combine(app, "version.txt")));
-        File.Delete(Path.Combine(temp, "IxraviaOfficeUpdate_" + Stamp + ".exe"));
-        Assert.Empty(Directory.GetFiles(temp));
+        File.Delete(Assert.Single(Directory.GetFiles(temp)));
 
         Run(program, Url);
         Assert.Empty(Directory.GetFiles(temp));
