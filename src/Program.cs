@@ -62,7 +62,7 @@ namespace AutoUpdater
                 if (lastUpdated > versionDateTime)
                 {
                     string tempFilePath = Path.GetTempPath() + "IxraviaOfficeUpdate_" + lastUpdated.ToString("yyyy_MM_dd_HH_mm_ss") + ".exe";
-                    using (var client = new System.Net.WebClient())
+                    using (var client = new WebClient())
                     {
                         client.DownloadFile(url, tempFilePath);
                     }
